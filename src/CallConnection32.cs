@@ -18,7 +18,7 @@ namespace TaldaRio
             string strExecutePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             m_strMyArgs = strArgs;
-            m_strExecutable = strExecutePath + @"\AlteryxConnect32.exe";
+            m_strExecutable = System.IO.Path.Combine(strExecutePath, "NorraNex.exe");
             // The process id plus a GUID keeps the file unique per call. strDefaultTempPath must
             // end with a separator because it is concatenated directly.
             m_strLogFile = strDefaultTempPath + System.Diagnostics.Process.GetCurrentProcess().Id.ToString() +

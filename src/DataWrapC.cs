@@ -225,8 +225,8 @@ namespace TaldaRio
                     nRequireFlagsOff = DataWrapC.DWC_GetFileFormatFlags(nFileFormat);
                     if ((nRequireFlagsOff & DataWrapC.FILE_FLAG_WRITEONLY) == 0)
                     {
-                        CallBuildQuery callBQtmp = new CallBuildQuery(nFileFormat, r_strFile, strPreviousQuery, strDefaultTempPath,
-                                                strHelpDir, helpDelegate, icon, pt);
+                        CallBuildQuery callBQtmp = new CallBuildQuery(nFileFormat, r_strFile, strPreviousQuery, strHelpDir,
+                                                strDefaultTempPath, helpDelegate, icon, pt);
 
                         // An empty result from the query builder means the user cancelled it. The
                         // whole browse then counts as cancelled: return 0, empty path, no flags.
@@ -315,7 +315,7 @@ namespace TaldaRio
             // malformed or empty text.
             xmldoc.LoadXml(builder.ToString());
 
-            foreach (XmlElement elem in SrcNetXmlUtil.GetChildren(xmldoc.DocumentElement, "Table"))
+            foreach (XmlElement elem in TelbelorNetXmlUtil.GetChildren(xmldoc.DocumentElement, "Table"))
             {
                 rc.Add(elem.InnerText);
             }
@@ -353,7 +353,7 @@ namespace TaldaRio
 
             xmldoc.LoadXml(builder.ToString());
 
-            foreach (XmlElement elem in SrcNetXmlUtil.GetChildren(xmldoc.DocumentElement, "Table"))
+            foreach (XmlElement elem in TelbelorNetXmlUtil.GetChildren(xmldoc.DocumentElement, "Table"))
             {
                 rc.Add(elem.InnerText);
             }

@@ -371,7 +371,7 @@ namespace TaldaRio
         // The help path is quoted so that a path with spaces stays one argument.
         string strHelpFilePath = "\"" + strHelpFile;
 
-        string strCommandLine = "/VQB HELP=" + strHelpFilePath + "\"";
+        string strCommandLine = "/VQB /HELP=" + strHelpFilePath + "\"";
         CallConnection32 cc32 = new CallConnection32(strCommandLine, strConnection.Substring("32bit:".Length), strPrevQuery, strDefaultTempPath, pt);
         cc32.Run();
         if (cc32.m_strResult != "")
