@@ -31,6 +31,7 @@
 #include <sql.h>
 #include <sqlext.h>
 #include <sqlucode.h>
+#include "utf16.h"
 
 typedef uint16_t U16;
 
@@ -76,81 +77,6 @@ static void sxml(Str *s, const char *t)
 		default: sadd(s, t, 1);
 		}
 	}
-}
-
-/* UTF-16 -> newly allocated UTF-8 (NULL gives ""). */
-static char *to_utf8(const U16 *w)
-{
-	Str s = {0};
-	sadd(&s, "", 0);
-	for (; w && *w; w++) {
-		uint32_t c = *w;
-		char b[4];
-		size_t n;
-		if (c >= 0xD800 && c < 0xDC00 && w[1] >= 0xDC00 && w[1] < 0xE000)
-			c = 0x10000 + ((c - 0xD800) << 10) + (*++w - 0xDC00);
-		if (c < 0x80) {
-			b[0] = c;
-			n = 1;
-		} else if (c < 0x800) {
-			b[0] = 0xC0 | c >> 6;
-			b[1] = 0x80 | (c & 0x3F);
-			n = 2;
-		} else if (c < 0x10000) {
-			b[0] = 0xE0 | c >> 12;
-			b[1] = 0x80 | (c >> 6 & 0x3F);
-			b[2] = 0x80 | (c & 0x3F);
-			n = 3;
-		} else {
-			b[0] = 0xF0 | c >> 18;
-			b[1] = 0x80 | (c >> 12 & 0x3F);
-			b[2] = 0x80 | (c >> 6 & 0x3F);
-			b[3] = 0x80 | (c & 0x3F);
-			n = 4;
-		}
-		sadd(&s, b, n);
-	}
-	return s.p;
-}
-
-/* UTF-8 -> newly allocated UTF-16; *len gets the length in units. */
-static U16 *to_utf16(const char *s, size_t *len)
-{
-	const unsigned char *p = (const unsigned char *)s;
-	size_t o = 0;
-	U16 *r = malloc((strlen(s) + 1) * sizeof *r);
-	while (*p) {
-		uint32_t c = *p++;
-		int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-		if (more)
-			c &= 0x3F >> more;
-		for (; more && (*p & 0xC0) == 0x80; more--)
-			c = c << 6 | (*p++ & 0x3F);
-		if (c >= 0x10000) {
-			r[o++] = 0xD800 + ((c - 0x10000) >> 10);
-			r[o++] = 0xDC00 + ((c - 0x10000) & 0x3FF);
-		} else
-			r[o++] = c;
-	}
-	r[o] = 0;
-	if (len)
-		*len = o;
-	return r;
-}
-
-/* Writes s into a caller's buffer of size characters: its length, or minus the
- * characters it needs when it does not fit. */
-static int put16(U16 *buf, int size, const char *s)
-{
-	size_t n;
-	U16 *w = to_utf16(s, &n);
-	int r = (int)n;
-	if (buf && size > r)
-		memcpy(buf, w, (n + 1) * sizeof *w);
-	else
-		r = -r;
-	free(w);
-	return r;
 }
 
 static void set_err(U16 *err, const char *msg)

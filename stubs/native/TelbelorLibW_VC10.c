@@ -20,82 +20,13 @@
 #include <string.h>
 #include <unistd.h>
 #include <sys/stat.h>
+#include "utf16.h"
 
 /* GUI_BrowseForTable_C gets no buffer size: the caller's StringBuilder is assumed
  * to hold at least its default capacity, 16 characters including the terminator;
  * longer answers are truncated. */
 #define TABLE_BUFFER_CHARS 16
 #define ERR_NOT_INSTALLED "<Error>The specified module could not be found.</Error>"
-
-/* UTF-16 -> newly allocated UTF-8 (NULL gives ""). */
-static char *to_utf8(const uint16_t *s)
-{
-	size_t n = 0, o = 0;
-	while (s && s[n])
-		n++;
-	char *r = malloc(n * 3 + 1);
-	for (size_t i = 0; i < n; i++) {
-		uint32_t c = s[i];
-		if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-			c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-		if (c < 0x80)
-			r[o++] = c;
-		else if (c < 0x800) {
-			r[o++] = 0xC0 | c >> 6;
-			r[o++] = 0x80 | (c & 0x3F);
-		} else if (c < 0x10000) {
-			r[o++] = 0xE0 | c >> 12;
-			r[o++] = 0x80 | (c >> 6 & 0x3F);
-			r[o++] = 0x80 | (c & 0x3F);
-		} else {
-			r[o++] = 0xF0 | c >> 18;
-			r[o++] = 0x80 | (c >> 12 & 0x3F);
-			r[o++] = 0x80 | (c >> 6 & 0x3F);
-			r[o++] = 0x80 | (c & 0x3F);
-		}
-	}
-	r[o] = 0;
-	return r;
-}
-
-/* UTF-8 -> newly allocated UTF-16; *len gets the length in units. */
-static uint16_t *to_utf16(const char *s, size_t *len)
-{
-	const unsigned char *p = (const unsigned char *)s;
-	size_t o = 0;
-	uint16_t *r = malloc((strlen(s) + 1) * sizeof *r);
-	while (*p) {
-		uint32_t c = *p++;
-		int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-		if (more)
-			c &= 0x3F >> more;
-		for (; more && (*p & 0xC0) == 0x80; more--)
-			c = c << 6 | (*p++ & 0x3F);
-		if (c >= 0x10000) {
-			r[o++] = 0xD800 + ((c - 0x10000) >> 10);
-			r[o++] = 0xDC00 + ((c - 0x10000) & 0x3FF);
-		} else
-			r[o++] = c;
-	}
-	r[o] = 0;
-	if (len)
-		*len = o;
-	return r;
-}
-
-/* Copies s into a UTF-16 buffer of size chars; returns its length, or -(length+1) if it doesn't fit. */
-static int put_utf16(const char *s, uint16_t *buf, int size)
-{
-	size_t n;
-	uint16_t *w = to_utf16(s, &n);
-	int r = (int)n;
-	if (!buf || (long)n + 1 > size)
-		r = -(int)(n + 1);
-	else
-		memcpy(buf, w, (n + 1) * sizeof *w);
-	free(w);
-	return r;
-}
 
 /* Absolute path of name taken in folder dir (empty: current directory), with
  * "." and ".." resolved lexically; '/' and '\\' are both separators. */
@@ -197,7 +128,7 @@ static unsigned char browse(int bOpen, const uint16_t *fileFormat, const uint16_
 		struct stat st;
 		if (bOpen && (stat(path, &st) != 0 || S_ISDIR(st.st_mode)))
 			fprintf(stderr, "%s is not an existing file (cancelled)\n", path);
-		else if (put_utf16(path, out, outSize) < 0)
+		else if (put16(out, outSize, path) < 0)
 			fprintf(stderr, "%s is too long (cancelled)\n", path);
 		else
 			ok = 1;
@@ -277,7 +208,7 @@ int TELBELOR_MakeCleanFullPath2(const uint16_t *fileName, const uint16_t *pathCo
 	else
 		*ctx = 0;
 	char *path = full_path(cut == ctx ? "/" : ctx, name);
-	int r = put_utf16(path, buf, buflen);
+	int r = put16(buf, buflen, path);
 	free(path);
 	free(name);
 	free(ctx);
