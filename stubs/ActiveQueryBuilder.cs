@@ -156,7 +156,6 @@ namespace ActiveDatabaseSoftware.ActiveQueryBuilder
             using (IDbCommand cmd = MetadataProvider.Connection.CreateCommand())
             {
                 cmd.CommandText = "SELECT TABLE_SCHEMA, TABLE_NAME, TABLE_TYPE FROM INFORMATION_SCHEMA.TABLES ORDER BY TABLE_SCHEMA, TABLE_NAME";
-                List<MetadataObject> objects = new List<MetadataObject>();
                 using (IDataReader reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
@@ -166,11 +165,9 @@ namespace ActiveDatabaseSoftware.ActiveQueryBuilder
                         metadataObject.NameStr = strSchema == "" ? reader.GetString(1) : strSchema + "." + reader.GetString(1);
                         metadataObject.IsView = reader.GetString(2).IndexOf("VIEW", StringComparison.OrdinalIgnoreCase) >= 0;
                         metadataObject.IsSystem = Array.IndexOf(m_systemSchemas, strSchema.ToLowerInvariant()) >= 0;
-                        objects.Add(metadataObject);
+                        m_metadataContainer.Add(metadataObject);
                     }
                 }
-                foreach (MetadataObject metadataObject in objects)
-                    m_metadataContainer.Add(metadataObject);
             }
         }
 
