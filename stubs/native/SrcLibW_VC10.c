@@ -31,7 +31,7 @@
 #include <sql.h>
 #include <sqlext.h>
 #include <sqlucode.h>
-#include "utf16.h"
+#include "standin.h"
 
 typedef uint16_t U16;
 
@@ -926,22 +926,18 @@ int32_t DWC_GetCentroid(DataWrap *h, int64_t f, double *lon, double *lat)
  * "" for an empty line or end of input. */
 static char *ask(const char *q)
 {
-	Str s = {0};
-	char c;
-	ssize_t r;
-	size_t b = 0;
+	char *s;
+	size_t n, b = 0;
 	fputs(q, stderr);
 	fflush(stderr);
-	sadd(&s, "", 0);
-	while ((r = read(0, &c, 1)) == 1 ? c != '\n' : r < 0 && errno == EINTR)
-		if (r == 1)
-			sadd(&s, &c, 1);
-	while (s.n && isspace((unsigned char)s.p[s.n - 1]))
-		s.p[--s.n] = 0;
-	while (isspace((unsigned char)s.p[b]))
+	s = read_line();
+	n = strlen(s);
+	while (n && isspace((unsigned char)s[n - 1]))
+		s[--n] = 0;
+	while (isspace((unsigned char)s[b]))
 		b++;
-	memmove(s.p, s.p + b, s.n - b + 1);
-	return s.p;
+	memmove(s, s + b, n - b + 1);
+	return s;
 }
 
 int GUI_NewOLEDBConnection(U16 *buf, int len)

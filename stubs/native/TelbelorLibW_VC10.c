@@ -20,7 +20,7 @@
 #include <string.h>
 #include <unistd.h>
 #include <sys/stat.h>
-#include "utf16.h"
+#include "standin.h"
 
 /* GUI_BrowseForTable_C gets no buffer size: the caller's StringBuilder is assumed
  * to hold at least its default capacity, 16 characters including the terminator;
@@ -63,20 +63,13 @@ static char *full_path(const char *dir, const char *name)
 	return out;
 }
 
-/* Reads one line from fd 0 (byte by byte, so nothing past it is consumed).
- * Returns NULL on end of input or an empty line. */
+/* One line of standard input, NULL on end of input or an empty line. */
 static char *read_answer(void)
 {
-	size_t n = 0, cap = 256;
-	char *s = malloc(cap), c;
-	while (read(0, &c, 1) == 1 && c != '\n') {
-		if (n + 1 >= cap)
-			s = realloc(s, cap *= 2);
-		s[n++] = c;
-	}
+	char *s = read_line();
+	size_t n = strlen(s);
 	if (n > 0 && s[n - 1] == '\r')
-		n--;
-	s[n] = 0;
+		s[--n] = 0;
 	if (!isatty(0))
 		fprintf(stderr, "%s\n", s);
 	if (n == 0) {

@@ -1,10 +1,13 @@
 /*
- * UTF-16 <-> UTF-8 for the native stand-ins: CharSet.Unicode strings reach them
- * as UTF-16 (uint16_t, not the 4-byte wchar_t), file names and ODBC text are UTF-8.
+ * What the native stand-ins share: UTF-16 <-> UTF-8 (CharSet.Unicode strings reach
+ * them as UTF-16, uint16_t and not the 4-byte wchar_t; file names and ODBC text are
+ * UTF-8), and the one line of standard input that answers a dialog.
  */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <errno.h>
+#include <unistd.h>
 
 /* UTF-16 -> newly allocated UTF-8 (NULL gives ""). */
 static char *to_utf8(const uint16_t *s)
@@ -75,4 +78,22 @@ static int put16(uint16_t *buf, int size, const char *s)
 		r = -r;
 	free(w);
 	return r;
+}
+
+/* One line from standard input without its newline ("" at end of input), read
+ * byte by byte from fd 0 so nothing past it is consumed. */
+static char *read_line(void)
+{
+	size_t n = 0, cap = 256;
+	char *s = malloc(cap), c;
+	ssize_t r;
+	while ((r = read(0, &c, 1)) == 1 ? c != '\n' : r < 0 && errno == EINTR) {
+		if (r != 1)
+			continue;
+		if (n + 1 >= cap)
+			s = realloc(s, cap *= 2);
+		s[n++] = c;
+	}
+	s[n] = 0;
+	return s;
 }
