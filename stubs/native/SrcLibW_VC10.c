@@ -81,16 +81,8 @@ static void sxml(Str *s, const char *t)
 
 static void set_err(U16 *err, const char *msg)
 {
-	size_t n;
-	U16 *w;
-	if (!err)
-		return;
-	w = to_utf16(msg, &n);
-	if (n > ERR_CHARS - 1)
-		n = ERR_CHARS - 1;
-	memcpy(err, w, n * sizeof *w);
-	err[n] = 0;
-	free(w);
+	if (err)
+		put16_cut(err, ERR_CHARS, msg);
 }
 
 static int is_dir(const char *p)

@@ -88,17 +88,8 @@ int GUI_BrowseForTable_C(const uint16_t *fileName, uint16_t *table)
 	char *ans = read_answer();
 	if (!ans)
 		return 0;
-	size_t n;
-	uint16_t *w = to_utf16(ans, &n);
-	if (n >= TABLE_BUFFER_CHARS) {
+	if (put16_cut(table, TABLE_BUFFER_CHARS, ans))
 		fprintf(stderr, "(table name cut to %d characters)\n", TABLE_BUFFER_CHARS - 1);
-		n = TABLE_BUFFER_CHARS - 1;
-		if (w[n - 1] >= 0xD800 && w[n - 1] < 0xDC00)
-			n--; /* don't split a surrogate pair */
-	}
-	memcpy(table, w, n * sizeof *w);
-	table[n] = 0;
-	free(w);
 	free(ans);
 	return 1;
 }

@@ -1,7 +1,8 @@
 /*
  * What the native stand-ins share: UTF-16 <-> UTF-8 (CharSet.Unicode strings reach
  * them as UTF-16, uint16_t and not the 4-byte wchar_t; file names and ODBC text are
- * UTF-8), and the one line of standard input that answers a dialog.
+ * UTF-8), writes into a caller's buffer, and the one line of standard input that
+ * answers a dialog.
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -78,6 +79,24 @@ static int put16(uint16_t *buf, int size, const char *s)
 		r = -r;
 	free(w);
 	return r;
+}
+
+/* Writes s into a buffer of size characters, cut to fit without splitting a
+ * surrogate pair; nonzero when it was cut. */
+static int put16_cut(uint16_t *buf, size_t size, const char *s)
+{
+	size_t n;
+	uint16_t *w = to_utf16(s, &n);
+	int cut = n >= size;
+	if (cut) {
+		n = size - 1;
+		if (n > 0 && w[n - 1] >= 0xD800 && w[n - 1] < 0xDC00)
+			n--;
+	}
+	memcpy(buf, w, n * sizeof *w);
+	buf[n] = 0;
+	free(w);
+	return cut;
 }
 
 /* One line from standard input without its newline ("" at end of input), read
