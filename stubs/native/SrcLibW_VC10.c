@@ -6,6 +6,8 @@
  * - a folder, whose files are its tables (a *.gdb folder is format 20);
  * - an ODBC connection string after its format prefix (odbc:, oci:, ...),
  *   handed to unixODBC for table and procedure lists.
+ * Copy and export read a source as DWC_OpenDataWrapEx does and write a CSV file
+ * (the maker's own .yxdb format is not read).
  * "aka:Name" sources are looked up in the plain aliases file named by the
  * environment variable NORRANEX_ALIASES (lines "Name=connection", '#' comments).
  * The Windows dialogs ask their question on standard error and read one line
@@ -140,7 +142,10 @@ static char *resolve(const U16 *src16)
 	return a;
 }
 
-static const struct { const char *pre; int fmt; } prefixes[] = {
+/* A format and the prefix or extension it is recognised by. */
+typedef struct { const char *pre; int fmt; } Known;
+
+static const Known prefixes[] = {
 	{"ocib:", 43}, {"oci:", 17}, {"odbc:", 23}, {"sdbc:", 26},
 	{"odb:", 18}, {"sdb:", 28}, {"tdbl:", 41}, {"vlmn:", 42},
 };
@@ -173,11 +178,12 @@ static char *path_part(const char *s)
 	return p;
 }
 
+static const Known exts[] = {
+	{".mdb", 1}, {".accdb", 32}, {".xls", 8}, {".xlsx", 33}, {".gdb", FF_GDB}, {".csv", FF_CSV},
+};
+
 static int detect(const char *src)
 {
-	static const struct { const char *ext; int fmt; } exts[] = {
-		{".mdb", 1}, {".accdb", 32}, {".xls", 8}, {".xlsx", 33}, {".gdb", FF_GDB}, {".csv", FF_CSV},
-	};
 	int f = prefix_format(src, NULL);
 	char *p;
 	size_t n;
@@ -186,8 +192,8 @@ static int detect(const char *src)
 	p = path_part(src);
 	n = strlen(p);
 	for (size_t i = 0; i < sizeof exts / sizeof *exts; i++) {
-		size_t e = strlen(exts[i].ext);
-		if (n > e && !strcasecmp(p + n - e, exts[i].ext))
+		size_t e = strlen(exts[i].pre);
+		if (n > e && !strcasecmp(p + n - e, exts[i].pre))
 			f = exts[i].fmt;
 	}
 	if (f == FF_GDB && !is_dir(p))
@@ -217,6 +223,49 @@ int DWC_GetFileFormatFlags(int fmt)
 	default:
 		return 0;
 	}
+}
+
+int DWC_GetFileFormat(const U16 *src)
+{
+	return DWC_GetFileFormat2(src, 0);
+}
+
+/* Adds the formats of list that pass the flag filters to out as FileFormat elements. */
+static void add_formats(Str *out, const Known *list, size_t n, int on, int off, int rel)
+{
+	char num[64];
+	for (size_t i = 0; i < n; i++) {
+		int flags = DWC_GetFileFormatFlags(list[i].fmt);
+		if ((flags & on) != on || flags & off || (!rel && flags & FILE_FLAG_RELATION_DB))
+			continue;
+		snprintf(num, sizeof num, "<FileFormat Format=\"%d\" Flags=\"%d\">", list[i].fmt, flags);
+		sputs(out, num);
+		sxml(out, list[i].pre);
+		sputs(out, "</FileFormat>");
+	}
+}
+
+int DWC_GetFFI3(U16 *buf, int size, int on, int off, int bAllowRelational, int bIAmDalladex)
+{
+	Str out = {0};
+	int r;
+	sputs(&out, "<FileFormats>");
+	add_formats(&out, prefixes, sizeof prefixes / sizeof *prefixes, on, off, bAllowRelational);
+	add_formats(&out, exts, sizeof exts / sizeof *exts, on, off, bAllowRelational);
+	sputs(&out, "</FileFormats>");
+	r = put16(buf, size, out.p);
+	free(out.p);
+	return r;
+}
+
+int DWC_GetFFI2(U16 *buf, int size, int on, int off, int bAllowRelational)
+{
+	return DWC_GetFFI3(buf, size, on, off, bAllowRelational, 0);
+}
+
+int DWC_GetFFI(U16 *buf, int size, int on, int off)
+{
+	return DWC_GetFFI3(buf, size, on, off, 1, 0);
 }
 
 /* The ODBC connection string of a source of format fmt, or NULL if it is a path:
@@ -910,6 +959,114 @@ int32_t DWC_SetSpatialFilter(DataWrap *h, double minx, double miny, double maxx,
 int32_t DWC_GetCentroid(DataWrap *h, int64_t f, double *lon, double *lat)
 {
 	return -1;
+}
+
+/* ---- copy and export ---- */
+
+typedef struct { int64_t first, len; } SelectionObj;
+typedef int (*Progress)(int64_t userData, double percent);
+
+/* One CSV cell: double-quoted, quotes doubled, when it holds a comma, a quote or a line break. */
+static void put_cell(FILE *f, const char *c, int last)
+{
+	if (c[strcspn(c, ",\"\r\n")]) {
+		fputc('"', f);
+		for (; *c; c++) {
+			if (*c == '"')
+				fputc('"', f);
+			fputc(*c, f);
+		}
+		fputc('"', f);
+	} else
+		fputs(c, f);
+	fputc(last ? '\n' : ',', f);
+}
+
+/* Where run s stops: past its last record, or at the end of the source. */
+static int64_t run_end(const SelectionObj *s, uint64_t nrec)
+{
+	int64_t end = s->first + s->len < (int64_t)nrec ? s->first + s->len : (int64_t)nrec;
+	return s->first < 0 || end < s->first ? s->first : end;
+}
+
+/* Writes the records of the runs sel (all when NULL) and the fields of the indexes
+ * fields (all when NULL) of source src to dest as CSV; the records written, or -1. */
+static int export_csv(const U16 *dest16, const U16 *src16, const SelectionObj *sel, int nsel,
+	const int *fields, int nfields, Progress cb, int64_t userData, U16 *err)
+{
+	SelectionObj all = {0, 0};
+	DataWrap *h = DWC_OpenDataWrapEx(src16, NULL, -1, err);
+	char *dest = to_utf8(dest16);
+	FILE *f = NULL;
+	Str m = {0};
+	int64_t total = 0, done = 0;
+	int nf, rc = -1;
+	if (!h)
+		goto out;
+	all.len = h->nrec;
+	if (!sel) {
+		sel = &all;
+		nsel = 1;
+	}
+	nf = fields ? nfields : (int)h->nf;
+	for (int i = 0; i < nf; i++) {
+		if (fields && (fields[i] < 0 || (uint32_t)fields[i] >= h->nf)) {
+			char num[64];
+			snprintf(num, sizeof num, "No field %d in ", fields[i]);
+			sputs(&m, num);
+			sputs(&m, h->path);
+			goto out;
+		}
+	}
+	if (!(f = fopen(dest, "wb"))) {
+		sputs(&m, "Unable to write file: ");
+		sputs(&m, dest);
+		sputs(&m, ": ");
+		sputs(&m, strerror(errno));
+		goto out;
+	}
+	for (int i = 0; i < nf; i++)
+		put_cell(f, h->names[fields ? fields[i] : i], i == nf - 1);
+	for (int s = 0; s < nsel; s++)
+		total += run_end(&sel[s], h->nrec) - sel[s].first;
+	for (int s = 0; s < nsel; s++) {
+		for (int64_t r = sel[s].first; r < run_end(&sel[s], h->nrec); r++) {
+			load_record(h, r);
+			for (int i = 0; i < nf; i++) {
+				const char *c = cell(h, fields ? fields[i] : i);
+				put_cell(f, c ? c : "", i == nf - 1);
+			}
+			if (++done < total && cb)
+				cb(userData, 100.0 * done / total);
+		}
+	}
+	if (cb)
+		cb(userData, 100);
+	rc = (int)done;
+out:
+	if (f && fclose(f) && !m.p) {
+		sputs(&m, "Unable to write file: ");
+		sputs(&m, dest);
+	}
+	if (m.p)
+		rc = -1;
+	if (h)
+		set_err(err, m.p ? m.p : "");
+	free(m.p);
+	free(dest);
+	DWC_CloseDataWrap(h);
+	return rc;
+}
+
+int DWC_CopyDataWrapFile(const U16 *dest, const U16 *src, Progress cb, int64_t userData, U16 *err)
+{
+	return export_csv(dest, src, NULL, 0, NULL, 0, cb, userData, err);
+}
+
+int DWC_ExportYxdb(const U16 *dest, const U16 *src, const SelectionObj *sel, int nsel, const int *fields, int nfields,
+	Progress cb, int64_t userData, U16 *err)
+{
+	return export_csv(dest, src, sel, nsel, fields, nfields, cb, userData, err);
 }
 
 /* ---- dialogs ---- */

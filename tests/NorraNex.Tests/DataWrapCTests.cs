@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml;
 using TaldaRio;
 using Xunit;
@@ -82,6 +83,33 @@ namespace NorraNex.Tests
         }
 
         [Fact]
+        public void L12_CopiesAndExportsRunsOfRecordsAndFields()
+        {
+            string strCsv = Path.Combine(m_strFolder, "people.csv");
+            File.WriteAllText(strCsv, "id,name,note\n1,Ann,\n2,Bob,\"says \"\"hi\"\", then\"\n3,Cy,x\n");
+            string strOut = Path.Combine(m_strFolder, "out.csv");
+            List<string> progress = new List<string>();
+            DataWrapC.CallbackCopyFileProgress callback = (userData, dPercent) => { progress.Add(userData + ":" + dPercent); return 0; };
+            StringBuilder error = new StringBuilder(256);
+
+            Assert.Equal(3, DataWrapC.DWC_CopyDataWrapFile(strOut, strCsv, callback, 7, error));
+            Assert.Equal("id,name,note\n1,Ann,\n2,Bob,\"says \"\"hi\"\", then\"\n3,Cy,x\n", File.ReadAllText(strOut));
+            Assert.Equal("7:100", progress.Last());
+
+            // Runs in the order given, a run past the last record stopping there; fields in the order listed.
+            DataWrapC.SelectionObj[] runs = { new DataWrapC.SelectionObj(2, 5), new DataWrapC.SelectionObj(0, 1) };
+            Assert.Equal(2, DataWrapC.DWC_ExportYxdb(strOut, strCsv, runs, runs.Length, new[] { 1, 0 }, 2, callback, 9, error));
+            Assert.Equal("name,id\nCy,3\nAnn,1\n", File.ReadAllText(strOut));
+            Assert.Equal(new[] { "9:50", "9:100" }, progress.Skip(progress.Count - 2).ToArray());
+            GC.KeepAlive(callback);
+
+            Assert.Equal(-1, DataWrapC.DWC_CopyDataWrapFile(strOut, Path.Combine(m_strFolder, "missing.csv"), callback, 0, error));
+            Assert.Contains("missing.csv", error.ToString());
+            Assert.Equal(-1, DataWrapC.DWC_CopyDataWrapFile(Path.Combine(m_strFolder, "no", "out.csv"), strCsv, callback, 0, error));
+            Assert.Contains("Unable to write file", error.ToString());
+        }
+
+        [Fact]
         public void L5_FormatNumbersFlagsAndAliases()
         {
             Assert.Equal(23, DataWrapC.DWC_GetFileFormat2("odbc:DSN=x", true));
@@ -91,6 +119,7 @@ namespace NorraNex.Tests
             Assert.Equal(42, DataWrapC.DWC_GetFileFormat2("vlmn:Site=a", true));
             Assert.Equal(32, DataWrapC.DWC_GetFileFormat2("/data/a.accdb", true));
             Assert.Equal(-1, DataWrapC.DWC_GetFileFormat2("/data/a.unknown", true));
+            Assert.Equal(33, DataWrapC.DWC_GetFileFormat("/data/a.xlsx"));
 
             string strGdb = Path.Combine(m_strFolder, "a.gdb");
             Directory.CreateDirectory(strGdb);
@@ -104,6 +133,22 @@ namespace NorraNex.Tests
             Assert.Contains("HeaderRow", DataWrapC.DWC_GetFormatSpecificOptions(strCsv));
 
             Assert.Equal("", DataWrapC.SRC_TranslateAlias("aka:NoSuchAlias"));
+
+            // The format list keeps a format with every bit of the first mask and none of the second.
+            Func<string, string[]> formats = strXml =>
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(strXml);
+                return TelbelorNetXmlUtil.GetChildren(doc.DocumentElement, "FileFormat").Select(e => e.GetAttribute("Format") + "=" + e.InnerText).ToArray();
+            };
+            StringBuilder builder = new StringBuilder(4096);
+            Assert.True(DataWrapC.DWC_GetFFI(builder, builder.Capacity, DataWrapC.FILE_FLAG_DIRECTORY_DB, 0) > 0);
+            Assert.Equal(new[] { "20=.gdb" }, formats(builder.ToString()));
+            DataWrapC.DWC_GetFFI3(builder, builder.Capacity, 0, DataWrapC.FILE_FLAG_READONLY, 0, 1);
+            Assert.Equal(new[] { "99=.csv" }, formats(builder.ToString()));
+            DataWrapC.DWC_GetFFI2(builder, builder.Capacity, DataWrapC.FILE_FLAG_RELATION_DB, 0, 1);
+            Assert.Contains("23=odbc:", formats(builder.ToString()));
+            Assert.True(DataWrapC.DWC_GetFFI2(new StringBuilder(8), 8, 0, 0, 1) < -8);
 
             DataWrapC.SelectionObj[] runs = { new DataWrapC.SelectionObj(9, 1), new DataWrapC.SelectionObj(2, 50) };
             Array.Sort(runs);
