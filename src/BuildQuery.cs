@@ -671,6 +671,8 @@ namespace TaldaRio
                     }
                     catch (Exception x)
                     {
+                        dlgProgress.Dispose();
+                        CloseConnection();
                         throw new Exception("Get Table List Error:\r\n" + x.Message);
                     }
                 }

@@ -10,6 +10,7 @@ namespace TaldaRio
     public class CallConnection32
     {
         public string m_strResult;
+        public int m_nReturnCode;
         private string m_strMyArgs, m_strExecutable, m_strLogFile;
 
         public CallConnection32(string strArgs, string strConnection, string strPrevQuery, string strDefaultTempPath,
@@ -43,7 +44,7 @@ namespace TaldaRio
                 }
             }
 
-            m_strMyArgs += " /LOG=" + m_strLogFile;
+            m_strMyArgs += " /LOG=\"" + m_strLogFile + "\"";
             m_strMyArgs += " /PTX=" + pt.X.ToString();
             m_strMyArgs += " /PTY=" + pt.Y.ToString();
 
@@ -85,11 +86,12 @@ namespace TaldaRio
                 sup.Close();
             }
             catch (Exception e) {
+                nReturnCode = -1;
                 System.Windows.Forms.MessageBox.Show(e.Message);
             }
             finally {
-                // Exit code 1 is read as success, and only then is the log read back and deleted.
-                // On other codes the file is left in place.
+                // Exit code 1 is read as success, and only then is the log read back. The file
+                // is deleted on every outcome.
                 if (nReturnCode == 1)
                 {
                     //read the content of the log file
@@ -114,7 +116,12 @@ namespace TaldaRio
                         System.IO.File.Delete(m_strLogFile);
                     }
                 }
+                else if (System.IO.File.Exists(m_strLogFile))
+                {
+                    System.IO.File.Delete(m_strLogFile);
+                }
             }
+            m_nReturnCode = nReturnCode;
             return nReturnCode == 1;
         }
 

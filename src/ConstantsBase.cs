@@ -28,8 +28,8 @@ namespace TaldaRio
 			{ 
 				if (m_icon == null)
 				{
-					Stream stream = m_Assembly.GetManifestResourceStream(m_strAppIconName);
-					m_icon = new Icon(stream);
+					using (Stream stream = m_Assembly.GetManifestResourceStream(m_strAppIconName))
+						m_icon = new Icon(stream);
 				}
 				return m_icon;
 			}
@@ -51,6 +51,7 @@ namespace TaldaRio
 						{
 							m_strInstallDir = oInstallDir.ToString();
 						}
+						key.Close();
 					}
 
 					// A missing key, a missing value or an empty string all fall back to the

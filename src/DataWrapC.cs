@@ -297,7 +297,7 @@ namespace TaldaRio
                 builder.EnsureCapacity(-retval + 1);
 
                 // redo the call
-                retval = DWC_GetTableList_Raw(pDataSource, builder, builder.MaxCapacity);
+                retval = DWC_GetTableList_Raw(pDataSource, builder, builder.Capacity);
 
                 if (retval < 0)
                 {
@@ -338,7 +338,7 @@ namespace TaldaRio
                 builder.EnsureCapacity(-retval + 1);
 
                 // redo the call
-                retval = DWC_GetTableList2_Raw(pDataSource, builder, builder.MaxCapacity, nFormat, errBuilder);
+                retval = DWC_GetTableList2_Raw(pDataSource, builder, builder.Capacity, nFormat, errBuilder);
 
                 if (retval < 0)
                 {
@@ -639,7 +639,7 @@ namespace TaldaRio
                 winBuilder.EnsureCapacity(-winRet + 1);
 
                 // redo the call
-                winRet = DWC_GetFormatSpecificOptions_Raw(winBuilder, winBuilder.MaxCapacity, pDataSource, -1);
+                winRet = DWC_GetFormatSpecificOptions_Raw(winBuilder, winBuilder.Capacity, pDataSource, -1);
 
                 if (winRet < 0)
                 {
@@ -660,7 +660,7 @@ namespace TaldaRio
                 builder.EnsureCapacity(-ret + 1);
 
                 // redo the call
-                ret = DWC_GetFormatSpecificOptions_Raw(builder, builder.MaxCapacity, "", nFormat);
+                ret = DWC_GetFormatSpecificOptions_Raw(builder, builder.Capacity, "", nFormat);
 
                 if (ret < 0)
                 {
@@ -681,7 +681,7 @@ namespace TaldaRio
                 builder.EnsureCapacity(-retval + 1);
 
                 // redo the call
-                retval = DWC_GetSprocList2_Raw(pDataSource, builder, builder.MaxCapacity, nFormat);
+                retval = DWC_GetSprocList2_Raw(pDataSource, builder, builder.Capacity, nFormat);
 
                 if (retval < 0)
                 {
@@ -708,7 +708,7 @@ namespace TaldaRio
                     builder.EnsureCapacity(-retval + 1);
 
                     // redo the call
-                    retval = GUI_NewOLEDBConnection_Raw(builder, builder.MaxCapacity);
+                    retval = GUI_NewOLEDBConnection_Raw(builder, builder.Capacity);
 
                     if (retval < 0)
                     {
@@ -747,7 +747,7 @@ namespace TaldaRio
                     builder.EnsureCapacity(-retval + 1);
 
                     // redo the call
-                    retval = SRC_TranslateAlias_Raw(strAlias, builder, builder.MaxCapacity);
+                    retval = SRC_TranslateAlias_Raw(strAlias, builder, builder.Capacity);
 
                     if (retval < 0)
                     {

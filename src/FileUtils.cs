@@ -52,7 +52,7 @@ namespace TaldaRio
 		public static EFileCharacterType GetFileCharacterType (string strFile)
 		{
 			// Only the first two bytes are examined. For a file shorter than two bytes the unread
-			// bytes stay zero, so a one-byte file is reported as WideBE.
+			// bytes stay zero, so a one-byte file is reported as WideLE.
 			byte [] buffer = new byte[2];
 
 			using (System.IO.FileStream fileStream = new System.IO.FileStream(strFile, System.IO.FileMode.Open, System.IO.FileAccess.Read))
@@ -78,12 +78,12 @@ namespace TaldaRio
 			hasUnicodeMarker = false;
 
 			// With no byte-order mark, a zero byte is taken as the high byte of an ASCII
-			// character: zero first means little-endian here, and zero second means big-endian.
+			// character: zero first means big-endian, and zero second means little-endian.
 			if (buffer[0] == 0)
-				return EFileCharacterType.WideLE;
+				return EFileCharacterType.WideBE;
 
 			if (buffer[1] == 0)
-				return EFileCharacterType.WideBE;
+				return EFileCharacterType.WideLE;
 
 			return EFileCharacterType.Narrow;
 		}
@@ -131,7 +131,8 @@ namespace TaldaRio
 				d1 = CleanDirectoryName(GetLongPathName(d1));
 				d2 = CleanDirectoryName(GetLongPathName(d2));
 
-				if (String.Compare(d1, d2, true) == 0)
+				// a directory that does not exist has no long name and matches nothing
+				if (d1.Length > 0  &&  String.Compare(d1, d2, true) == 0)
 					return true;
 
 				return false;
@@ -140,8 +141,9 @@ namespace TaldaRio
 		/// <summary>
 		/// Returns null when directory is not rooted, ".\" when the two are the same, and otherwise
 		/// a path ending in a backslash. For example, base "C:\a\b" and directory "C:\a\c" give
-		/// "..\c\". Each stack holds one path component per level with the root on top, so the
-		/// common components are popped from the root down.
+		/// "..\c\". A directory under another root, such as another drive, gives its full path.
+		/// Each stack holds one path component per level with the root on top, so the common
+		/// components are popped from the root down.
 		/// </summary>
 		public static string GetRelativePath(string baseDir, string directory)
 		{
@@ -152,6 +154,10 @@ namespace TaldaRio
 			// if our "relative" directory is not actually absolute, say so
 			if (System.IO.Path.IsPathRooted(directory) == false)
 				return null;
+
+			// the roots push as empty components, so different drives are told apart here
+			if (String.Compare(System.IO.Path.GetPathRoot(baseDir).TrimEnd('\\'), System.IO.Path.GetPathRoot(directory).TrimEnd('\\'), true) != 0)
+				return directory + "\\";
 
 			// otherwise, we check the directory path from the root
 			Stack relChars = new Stack();

@@ -293,6 +293,11 @@ namespace TaldaRio
     private void buttonOK_Click(object sender, EventArgs e)
     {
       DSNInfo info = comboBoxDSN.SelectedItem as DSNInfo;
+      // The placeholder shown when there are no DSNs gives no connection.
+      if (info.dsType == DataSourceType.None)
+      {
+        return;
+      }
       // UID and PWD are appended only when their boxes are non-empty. For example, user "bob" with
       // an empty password gives "DSN=Sales;UID=bob".
       strODBC_Connection = "DSN=" + info.strName;
@@ -384,7 +389,7 @@ namespace TaldaRio
       {
         if (strConnection.StartsWith("32bit:", StringComparison.CurrentCultureIgnoreCase))
         {
-          strConnection = strConnection.Replace("32bit:", "");
+          strConnection = strConnection.Substring("32bit:".Length);
         }
 
         BuildQuery bqQuery = new BuildQuery(nFileFormat, strConnection, strPrevQuery, icon, pt);

@@ -247,9 +247,7 @@ namespace TaldaRio {
                 if (0 > res) {
                     sb.EnsureCapacity(-res + 1);
                     // Retry after the buffer has been grown to at least -res+1 characters.
-                    // MaxCapacity is passed as the length, so the native side is told the
-                    // builder's upper limit, not the size just ensured.
-                    res = TELBELOR_MakeCleanFullPath_Raw(pFileName, pPathContext, strTempDir, sb, sb.MaxCapacity);
+                    res = TELBELOR_MakeCleanFullPath_Raw(pFileName, pPathContext, strTempDir, sb, sb.Capacity);
                     if (res < 0)
                         throw new Exception("internal error in TELBELOR_MakeCleanFullPath");
                 }

@@ -199,6 +199,10 @@ namespace TaldaRio
 				}
 
 			} // end for
+
+			// An index past the last element, but not past the last node, is never reached above.
+			if (child.ParentNode != parent)
+				parent.AppendChild(child);
 		} // addChildAtIndex();
 
 		//**********************************************************************
@@ -773,6 +777,8 @@ namespace TaldaRio
 				{
 					// Attributes are compared by position, so the same attributes in a different
 					// order count as different.
+					if (a.Attributes.Count != b.Attributes.Count)
+						return false;
 					for (int i = 0; i < a.Attributes.Count; i++)
 					{
 						if (a.Attributes[i].Name != b.Attributes[i].Name)
@@ -822,7 +828,7 @@ namespace TaldaRio
 				aChild = aChild.NextSibling;
 				bChild = bChild.NextSibling;
 				
-			} while (aChild != null && bChild != null);
+			} while (aChild != null || bChild != null);
 
 			return true;  // identical
 

@@ -43,7 +43,8 @@ namespace TaldaRio
                 CallConnection32 call = new CallConnection32(strMyArgs, m_strConnection.Substring(6),
                     "", m_strDefaultTempPath, pt);
                 // Run returns true only when the helper exits with code 1. Any non-empty text it
-                // logged is taken as the error, so an empty log counts as success.
+                // logged is taken as the error, so an empty log counts as success. Only exit code 0
+                // means the helper found the connection good.
                 if (call.Run())
                 {
                     if (call.m_strResult != "")
@@ -51,6 +52,11 @@ namespace TaldaRio
                         strConnectionError = call.m_strResult;
                         bRtn = false;
                     }
+                }
+                else if (call.m_nReturnCode != 0)
+                {
+                    strConnectionError = "The 32-bit connection test failed with exit code " + call.m_nReturnCode.ToString();
+                    bRtn = false;
                 }
 
             }
@@ -60,8 +66,7 @@ namespace TaldaRio
                 // here.
                 if (m_strConnection.StartsWith("32bit:", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    // Replace removes every "32bit:" occurrence, not just the leading one.
-                    m_strConnection = m_strConnection.Replace("32bit:", "");
+                    m_strConnection = m_strConnection.Substring(6);
                 }
 
                 bRtn = TestLocally(ref strConnectionError);
@@ -261,6 +266,7 @@ namespace TaldaRio
                                             // string is replaced, not only the one after User ID=.
                                             m_strConnection = strConnection.Replace(str4, "Datawrap2");
                                         }
+                                        key.Close();
                                     }
                                 }
                                 catch (Exception)

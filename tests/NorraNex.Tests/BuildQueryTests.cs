@@ -122,9 +122,13 @@ namespace NorraNex.Tests
             TestDatabaseConnections test = new TestDatabaseConnections("32bit:odbc:" + TestSupport.Odbc, 23, m_strFolder + "/");
             Assert.True(test.TestConnection(ref strError), strError);
 
-            test = new TestDatabaseConnections("32bit:odbc:" + TestSupport.Odbc.Replace("Database=norranex", "Database=nosuchdb"), 23, m_strFolder + "/");
+            Directory.CreateDirectory(m_strFolder + "/with space");
+            test = new TestDatabaseConnections("32bit:odbc:" + TestSupport.Odbc.Replace("Database=norranex", "Database=nosuchdb"), 23, m_strFolder + "/with space/");
             Assert.False(test.TestConnection(ref strError));
             Assert.Contains("\"nosuchdb\" does not exist", strError);
+
+            test = new TestDatabaseConnections("32bit:Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + m_strFolder + "/x.accdb", 32, m_strFolder + "/");
+            Assert.False(test.TestConnection(ref strError));
         }
 
         [Fact]

@@ -84,6 +84,10 @@ namespace NorraNex.Tests
             Assert.Empty(XU.GetChildren(null, "a"));
             Assert.Null(XU.GetFirstChildByName(e, "c", false));
             Assert.Equal("Missing XML node: c", Assert.Throws<TelbelorXmlException>(() => XU.GetFirstChildByName(e, "c", true)).Message);
+
+            XmlElement p = Root("<r> <a/><b/></r>");
+            XU.AddChildAtIndex(p.OwnerDocument.CreateElement("c"), p, 2);
+            Assert.Equal("<r> <a /><b /><c /></r>", p.OuterXml);
         }
 
         [Fact]
@@ -126,7 +130,8 @@ namespace NorraNex.Tests
             Assert.True(same("<r x='1'>\n  <a n='1'>t</a><!--c-->\n  <b/>\n</r>", false));
             Assert.True(same("<r x='2'><a n='1'>t</a><b/></r>", true));
             Assert.False(same("<r x='1'><a n='2'>t</a><b/></r>", true));
-            foreach (string s in new[] { "<r x='2'><a n='1'>t</a><b/></r>", "<r x='1'><a n='1'>u</a><b/></r>", "<r x='1'><a n='1'>t</a><c/></r>" })
+            foreach (string s in new[] { "<r x='2'><a n='1'>t</a><b/></r>", "<r x='1'><a n='1'>u</a><b/></r>", "<r x='1'><a n='1'>t</a><c/></r>",
+                "<r x='1'><a n='1'>t</a><b/><c/></r>", "<r x='1'><a n='1' m='2'>t</a><b/></r>" })
                 Assert.False(same(s, false));
             Assert.True(XU.CompareXml(null, null, false) && !XU.CompareXml(a, null, false));
         }
@@ -203,8 +208,8 @@ namespace NorraNex.Tests
             };
             check(CT.WideLE, true, new byte[] { 0xFF, 0xFE, 0x41 });
             check(CT.WideBE, true, new byte[] { 0xFE, 0xFF, 0x41 });
-            check(CT.WideLE, false, new byte[] { 0, 0x41 });
-            check(CT.WideBE, false, new byte[] { 0x41, 0 });
+            check(CT.WideBE, false, new byte[] { 0, 0x41 });
+            check(CT.WideLE, false, new byte[] { 0x41, 0 });
             check(CT.Narrow, false, new byte[] { 0xEF, 0xBB, 0xBF });
         }
 
