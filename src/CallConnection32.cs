@@ -113,10 +113,9 @@ namespace TaldaRio
                                 nLine++;
                             }
                         }
-                        System.IO.File.Delete(m_strLogFile);
                     }
                 }
-                else if (System.IO.File.Exists(m_strLogFile))
+                if (System.IO.File.Exists(m_strLogFile))
                 {
                     System.IO.File.Delete(m_strLogFile);
                 }
